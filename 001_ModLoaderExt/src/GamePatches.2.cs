@@ -152,17 +152,17 @@ namespace ModLoaderExt
                     "SendData",
                     new[] { typeof(byte[]), typeof(int), typeof(int), typeof(DNA.Net.GamerServices.SendDataOptions) });
 
-            static void Finalizer(
+            static Exception Finalizer(
                 DNA.Net.GamerServices.LocalNetworkGamer __instance,
                 byte[] data,
                 int offset,
                 int count,
                 DNA.Net.GamerServices.SendDataOptions options,
-                ref Exception __exception)
+                Exception __exception)
             {
                 // With no exception, the call completed and nothing is changed.
                 if (__exception == null)
-                    return;
+                    return null;
 
                 try
                 {
@@ -183,9 +183,9 @@ namespace ModLoaderExt
 
                 // Exceptions outside these three kinds are logged and still rethrown.
                 if (!suppress)
-                    return;
+                    return __exception;
 
-                __exception = null;
+                return null;
             }
 
             static bool IsLikelyLifecycleInvalidOperation(string message)
@@ -223,14 +223,14 @@ namespace ModLoaderExt
                         typeof(DNA.Net.GamerServices.NetworkGamer).MakeByRefType()
                     });
 
-            static void Finalizer(
+            static Exception Finalizer(
                 DNA.Net.GamerServices.LocalNetworkGamer __instance,
                 ref int __result,
                 ref DNA.Net.GamerServices.NetworkGamer sender,
-                ref Exception __exception)
+                Exception __exception)
             {
                 if (__exception == null)
-                    return;
+                    return null;
 
                 try
                 {
@@ -249,7 +249,7 @@ namespace ModLoaderExt
                     (__exception is NullReferenceException);
 
                 if (!suppress)
-                    return;
+                    return __exception;
 
                 // Best-effort cleanup only for known null-state lifecycle exceptions.
                 // Remove one malformed pending packet so mod code does not immediately retry
@@ -286,7 +286,7 @@ namespace ModLoaderExt
                 // When suppressed, the caller sees zero bytes read and no sender.
                 sender = null;
                 __result = 0;
-                __exception = null;
+                return null;
             }
         }
 

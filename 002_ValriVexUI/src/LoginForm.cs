@@ -112,7 +112,7 @@ public sealed class LoginForm : Form
                 // Shows only the first 8 characters plus an ellipsis: a 20-character HWID shows as
                 // its first 8 and "…". IDs of 8 or fewer are shown whole, and a missing user gives
                 // an empty string.
-                var hwidShort = hwid.Length > 8 ? hwid[..8] + "…" : hwid;
+                var hwidShort = hwid.Length > 8 ? hwid.Substring(0, 8) + "…" : hwid;
                 SetStatus($"License valid — starting. HWID {hwidShort}", Color.FromArgb(120, 255, 160));
                 DialogResult = DialogResult.OK;
                 Close();

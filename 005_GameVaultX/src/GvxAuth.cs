@@ -7,7 +7,8 @@ namespace GameVaultX;
 /// (license = name+key+hwid -&gt; sessionid; menucheck = sessionid+menu).</summary>
 internal sealed class GvxAuth
 {
-    public const string ApiUrl = "http://203.0.113.10:24444/api/1.2/";
+    /// <summary>License API address: the GVX_API_URL environment variable, else the product's server.</summary>
+    public static string ApiUrl = Environment.GetEnvironmentVariable("GVX_API_URL") ?? "http://203.0.113.10:24444/api/1.2/";
     private const string AppName = "GameVault X";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
@@ -27,11 +28,11 @@ internal sealed class GvxAuth
         {
             using var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             var g = (k?.GetValue("MachineGuid") as string ?? "").Replace("-", "");
-            if (g.Length >= 32) return g[..32].ToUpperInvariant();
+            if (g.Length >= 32) return g.Substring(0, 32).ToUpperInvariant();
         }
         catch { }
-        return Convert.ToHexString(System.Security.Cryptography.MD5.HashData(
-            System.Text.Encoding.UTF8.GetBytes(Environment.MachineName)));
+        return BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(
+            System.Text.Encoding.UTF8.GetBytes(Environment.MachineName))).Replace("-", "");
     }
 
     private static async Task<JsonElement> GetAsync(string query)

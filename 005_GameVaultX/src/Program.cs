@@ -1,5 +1,16 @@
 namespace GameVaultX;
 
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm(GvxAuth.Load()));
+    }
+}
+
 internal sealed class Entry
 {
     public bool Elevate;

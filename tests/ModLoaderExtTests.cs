@@ -13,6 +13,9 @@ using Microsoft.Xna.Framework.Input;
 using ModLoaderExt;
 using Xunit;
 
+// Mono's WinForms is not safe with several UI threads, and the game stand-in's statics are shared: run tests one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RenderDistancePlus
 {
     public class GamePatches { public static class RenderSettingSnapper { public static int[] RenderSettingByStep; } }

@@ -34,7 +34,7 @@ namespace Tests
         {
             NewGame();
             System.Reflection.Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(new Uri(typeof(CastleMinerZGame).Assembly.CodeBase).LocalPath), "CastleMinerZ.Player.dll"));
-            File.Delete(MLEConfigPath);
+            File.Delete(MLEConfig.ConfigPath);
             ModLoader.Loader.Start(typeof(ModStart).Assembly);
             StartLog = Log();
         }
@@ -44,8 +44,6 @@ namespace Tests
             ModLoader.Loader.StopAll();
             ModLoader.Loader.Start(typeof(ModStart).Assembly);
         }
-
-        public static string MLEConfigPath => Path.Combine(Path.GetDirectoryName(typeof(ModStart).Assembly.Location), "ModLoaderExt.cfg");
 
         /// <summary>A new game with its own save and log folders.</summary>
         public CastleMinerZGame NewGame()
@@ -97,7 +95,7 @@ namespace Tests
         [Fact]
         public void ReloadHotkeyFromConfigFiresOnPressEdgeOnly()
         {
-            File.WriteAllText(GameFixture.MLEConfigPath, "ReloadHotkey=Ctrl+F5\n");
+            File.WriteAllText(MLEConfig.ConfigPath, "ReloadHotkey=Ctrl+F5\n");
             GameFixture.RestartMods();
             Keys[][] frames = { new Keys[0], new[] { Keys.LeftControl, Keys.LeftShift, Keys.R }, new[] { Keys.F5 },
                 new[] { Keys.RightControl, Keys.F5 }, new[] { Keys.RightControl, Keys.F5 }, new Keys[0], new[] { Keys.LeftControl, Keys.LeftAlt, Keys.F5 } };
@@ -110,11 +108,11 @@ namespace Tests
         {
             string crash = Path.Combine(GlobalSettings.GetAppDataDirectory(), "crash.txt");
             File.Delete(crash);
-            File.WriteAllText(GameFixture.MLEConfigPath, "SuppressUpstreamCrashReporting=true\n");
+            File.WriteAllText(MLEConfig.ConfigPath, "SuppressUpstreamCrashReporting=true\n");
             GameFixture.RestartMods();
             DNA.Text.BacktraceIssueReporter.ReportCrash(new InvalidTimeZoneException("tapped one"));
             Assert.False(File.Exists(crash) || _f.Game.ExitRequested);
-            File.WriteAllText(GameFixture.MLEConfigPath, "SuppressUpstreamCrashReporting=false\n");
+            File.WriteAllText(MLEConfig.ConfigPath, "SuppressUpstreamCrashReporting=false\n");
             GameFixture.RestartMods();
             DNA.Text.BacktraceIssueReporter.ReportCrash(new InvalidTimeZoneException("reported one"));
             Assert.True(File.Exists(crash) && _f.Game.ExitRequested);

@@ -158,7 +158,8 @@ namespace Tests
             var game = _f.Game;
             game.SaveDevice.Save("stats.sav", st => new CastleMinerZPlayerStats { GamerTag = "Old", DrawDistance = 9, GamesPlayed = 5 }.Save(new BinaryWriter(st)));
             game.LoadPlayerData();
-            Assert.Equal(("Current", 4, 5), (game.PlayerStats.GamerTag, game.PlayerStats.DrawDistance, game.PlayerStats.GamesPlayed));
+            // The RenderDistancePlus type above is loaded with no step table: a modded 9 is kept, not clamped to 4.
+            Assert.Equal(("Current", 9, 5), (game.PlayerStats.GamerTag, game.PlayerStats.DrawDistance, game.PlayerStats.GamesPlayed));
             Assert.Contains("Saved='Old', Current='Current'", _f.Log());
 
             RenderDistancePlus.GamePatches.RenderSettingSnapper.RenderSettingByStep = new[] { 4, 8, 16 };

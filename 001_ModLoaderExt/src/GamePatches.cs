@@ -728,7 +728,8 @@ namespace ModLoaderExt
 
                     // RDP may be loaded but its internal step table may be unavailable.
                     // In that case, do not destroy modded values. Only clamp obviously bogus negatives.
-                    ClampToVanilla(stats);
+                    if (stats.DrawDistance < VanillaMinDrawDistance)
+                        stats.DrawDistance = VanillaMinDrawDistance;
                     RememberLastKnownDrawDistance(stats);
                     return;
                 }

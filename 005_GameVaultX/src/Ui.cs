@@ -141,12 +141,14 @@ internal static class Ui
                 g.FillPolygon(br, pts);
                 break;
             case UiGlyph.Shield:
-                var sp = new GraphicsPath();
-                sp.AddLine(x + w * .5f, y, x + w * .95f, y + h * .18f);
-                sp.AddLine(x + w * .95f, y + h * .18f, x + w * .5f, y + h);
-                sp.AddLine(x + w * .5f, y + h, x + w * .05f, y + h * .18f);
-                sp.CloseFigure();
-                g.FillPath(br, sp);
+                using (var sp = new GraphicsPath())
+                {
+                    sp.AddLine(x + w * .5f, y, x + w * .95f, y + h * .18f);
+                    sp.AddLine(x + w * .95f, y + h * .18f, x + w * .5f, y + h);
+                    sp.AddLine(x + w * .5f, y + h, x + w * .05f, y + h * .18f);
+                    sp.CloseFigure();
+                    g.FillPath(br, sp);
+                }
                 break;
             case UiGlyph.Target:
                 g.DrawEllipse(pen, x + w * .10f, y + h * .10f, w * .8f, h * .8f);
@@ -214,7 +216,8 @@ internal class RoundPanel : Panel
     {
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         // The fill uses the full client area, and the Region set in OnResize clips the corners.
-        Ui.FillRound(e.Graphics, ClientRectangle, Radius, new SolidBrush(BackColor));
+        using var fill = new SolidBrush(BackColor);
+        Ui.FillRound(e.Graphics, ClientRectangle, Radius, fill);
         // A fully transparent border colour, the default, skips the outline.
         if (BorderCol.A > 0)
         {
@@ -250,13 +253,14 @@ internal sealed class NavBtn : Control
         var r = ClientRectangle;
         if (Selected)
         {
-            var path = Ui.RoundedRect(r, 12);
+            using var path = Ui.RoundedRect(r, 12);
             using var lg = new LinearGradientBrush(r, Color.FromArgb(124, 58, 237), Color.FromArgb(147, 97, 247), LinearGradientMode.Horizontal);
             g.FillPath(lg, path);
         }
         else if (_hover)
         {
-            Ui.FillRound(g, r, 12, new SolidBrush(Color.FromArgb(33, 29, 54)));
+            using var hover = new SolidBrush(Color.FromArgb(33, 29, 54));
+            Ui.FillRound(g, r, 12, hover);
         }
         Color col = Selected ? Color.White : (_hover ? Color.FromArgb(200, 195, 230) : Color.FromArgb(154, 147, 184));
         // The glyph occupies x 16–34, vertically centred. The text starts at x 46, leaving a
@@ -299,7 +303,8 @@ internal sealed class IconBtn : Control
         var g = e.Graphics;
         var r = ClientRectangle;
         Color bg = _down ? Color.FromArgb(40, 35, 66) : (_hover ? Color.FromArgb(33, 29, 54) : Color.FromArgb(24, 21, 40));
-        Ui.FillRound(g, r, 12, new SolidBrush(bg));
+        using var bgBrush = new SolidBrush(bg);
+        Ui.FillRound(g, r, 12, bgBrush);
         Ui.DrawRound(g, r, 12, Color.FromArgb(52, 45, 86));
         Ui.Glyph(g, _g, new RectangleF(r.Width / 2f - 9, r.Height / 2f - 9, 18, 18), Color.FromArgb(200, 195, 230));
     }
@@ -410,7 +415,8 @@ internal sealed class Bar : Control
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         var r = ClientRectangle;
-        Ui.FillRound(g, r, r.Height / 2, new SolidBrush(Color.FromArgb(42, 36, 64)));
+        using var track = new SolidBrush(Color.FromArgb(42, 36, 64));
+        Ui.FillRound(g, r, r.Height / 2, track);
         // Value is clamped to 0–1 before scaling. For example, 0.5 on a 200-pixel bar fills 100
         // pixels.
         int w = (int)(r.Width * Math.Max(0f, Math.Min(1f, Value)));
@@ -418,8 +424,9 @@ internal sealed class Bar : Control
         if (w > 4)
         {
             // The fill uses the same half-height radius as the track, so its left end lines up
-            // with the track's rounded end.
-            Ui.FillRound(g, new Rectangle(r.X, r.Y, w, r.Height), r.Height / 2, new SolidBrush(Fill));
+            // with the track's rounded end; a fill narrower than the height takes half its width.
+            using var fill = new SolidBrush(Fill);
+            Ui.FillRound(g, new Rectangle(r.X, r.Y, w, r.Height), Math.Min(w, r.Height) / 2, fill);
         }
     }
 }
@@ -442,9 +449,11 @@ internal sealed class StatBox : Control
         // The caption's top edge follows the measured height of the value text, so the two never
         // overlap as the font grows with Height.
         var valSize = g.MeasureString(Value, big);
-        g.DrawString(Value, big, new SolidBrush(Color.FromArgb(243, 240, 255)), new RectangleF(0, 0, Width, valSize.Height + 2));
+        using var valueBrush = new SolidBrush(Color.FromArgb(243, 240, 255));
+        using var captionBrush = new SolidBrush(Color.FromArgb(154, 147, 184));
+        g.DrawString(Value, big, valueBrush, new RectangleF(0, 0, Width, valSize.Height + 2));
         // The caption box is given at least 12 pixels of height even when the value text takes up
         // most of the control.
-        g.DrawString(Caption.ToUpperInvariant(), small, new SolidBrush(Color.FromArgb(154, 147, 184)), new RectangleF(0, valSize.Height + 3, Width, Math.Max(12f, Height - valSize.Height - 3)));
+        g.DrawString(Caption.ToUpperInvariant(), small, captionBrush, new RectangleF(0, valSize.Height + 3, Width, Math.Max(12f, Height - valSize.Height - 3)));
     }
 }

@@ -96,9 +96,10 @@ internal sealed class MainForm : Form
 
     private void Reload()
     {
-        _all = File.Exists(_file) ? ReadEntries(_file) : new List<Entry>();
+        var found = File.Exists(_file);
+        _all = found ? ReadEntries(_file) : new List<Entry>();
         Fill();
-        Say(File.Exists(_file) ? "" : "no entries file: " + _file);
+        Say(found ? "" : "no entries file: " + _file);
         ShowLicence();
     }
 

@@ -532,7 +532,7 @@ namespace ModLoaderExt
                 int eyeIdx = terrain._currentEyeChunkIndex;
                 // Chunks form a 24-by-24 grid indexed as x + z * 24. For example, eyeIdx 50 gives
                 // column (2, 2), and offset (1, 1) then gives idx 3 + 3 * 24 = 75.
-                var eyeCoord = new IntVector3(eyeIdx % 24, 0, eyeIdx / 24);
+                var eyeCoord = new IntVector3(eyeIdx % ChunksPerXZ, 0, eyeIdx / ChunksPerXZ);
                 var seen = new bool[ChunksPerXZ * ChunksPerXZ];
 
                 // Only the X and Z of each offset are used, so offsets that differ only in Y land

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using DNA;
 using DNA.CastleMinerZ;
-using DNA.CastleMinerZ.Net;
 using DNA.CastleMinerZ.Terrain;
 using DNA.Net.GamerServices;
 using HarmonyLib;

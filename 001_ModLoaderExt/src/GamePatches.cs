@@ -9,21 +9,15 @@ using HarmonyLib;
 using ModLoader;
 using Newtonsoft.Json;
 using Microsoft.Xna.Framework.Input;
-using DNA;
-using DNA.IO;
 using DNA.CastleMinerZ;
 using DNA.Drawing;
 using DNA.Drawing.UI;
 using DNA.Input;
-using DNA.Net;
 using DNA.Net.GamerServices;
 using DNA.Net.Lidgren;
-using DNA.Net.MatchMaking;
 using DNA.CastleMinerZ.Net.Steam;
-using DNA.CastleMinerZ.Net;
 using DNA.CastleMinerZ.UI;
 using DNA.CastleMinerZ.GraphicsProfileSupport;
-using DNAPlayerIndex = DNA.CastleMinerZ.Net.PlayerIndex;
 
 namespace ModLoaderExt
 {

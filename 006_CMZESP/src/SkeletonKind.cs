@@ -1,8 +1,3 @@
-using CastleMinerZ.Net;
-using ModLoader;
-using DNA.Net.GamerServices;
-using LogSys = ModLoader.LogSystem;
-
 namespace CMZESP
 {
     /// <summary>

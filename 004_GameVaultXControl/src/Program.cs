@@ -31,18 +31,18 @@ namespace GameVaultXControl
                 @"C:\Program Files (x86)\Steam\steamapps\common" +
                 @"\CastleMiner Z\!Mods\CMZESP.config";
 
-            string exeDir = System.IO.Path.Combine(
+            string workingDirPath = System.IO.Path.Combine(
                 System.Environment.CurrentDirectory, "CMZESP.config");
 
             // Order: existing file under the game install, then one in the current working
             // directory, then the install folder if its mods directory exists even without the
             // file, else the working directory.
             if (System.IO.File.Exists(staticPath)) DefaultPath = staticPath;
-            else if (System.IO.File.Exists(exeDir)) DefaultPath = exeDir;
+            else if (System.IO.File.Exists(workingDirPath)) DefaultPath = workingDirPath;
             else if (System.IO.Directory.Exists(
                 @"C:\Program Files (x86)\Steam\steamapps\common" +
                 @"\CastleMiner Z\!Mods")) DefaultPath = staticPath;
-            else DefaultPath = exeDir;
+            else DefaultPath = workingDirPath;
 
             DebugLog("config target: " + DefaultPath);
         }

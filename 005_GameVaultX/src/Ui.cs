@@ -52,7 +52,7 @@ internal static class Ui
         h = Math.Max(2, h);
         var bmp = new Bitmap(w, h);
         using Graphics g = Graphics.FromImage(bmp);
-        g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+        g.InterpolationMode = InterpolationMode.HighQualityBicubic;
         float sw = src.Width, sh = src.Height;
         float scale = Math.Max(w / sw, h / sh);
         float nw = sw * scale, nh = sh * scale;
@@ -308,8 +308,6 @@ internal sealed class IconBtn : Control
         Ui.DrawRound(g, r, 12, Color.FromArgb(52, 45, 86));
         Ui.Glyph(g, _g, new RectangleF(r.Width / 2f - 9, r.Height / 2f - 9, 18, 18), Color.FromArgb(200, 195, 230));
     }
-
-    protected override void OnClick(EventArgs e) => base.OnClick(e);
 
     protected override void OnHandleCreated(EventArgs e)
     {

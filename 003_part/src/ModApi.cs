@@ -334,10 +334,10 @@ public class OffsetsDump : MonoBehaviour
     {
         if (!ResolveApi()) return;
         Log.Out("[TorleVia] ---- sweep: class list from evlatia_classnames.txt ----");
-        string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(ModApi).Assembly.Location),
+        string path = Path.Combine(Path.GetDirectoryName(typeof(ModApi).Assembly.Location),
                                              "evlatia_classnames.txt");
         // The class list is read from the folder holding this mod's assembly.
-        if (!System.IO.File.Exists(path)) { Log.Out("[TorleVia] ! class list missing: " + path); return; }
+        if (!File.Exists(path)) { Log.Out("[TorleVia] ! class list missing: " + path); return; }
 
         // collect all mono images into one list
         var imgs = new List<IntPtr>();
@@ -353,7 +353,7 @@ public class OffsetsDump : MonoBehaviour
         // the buffer often.
         var dump = new StringBuilder(1 << 20);
         int dumped = 0, notfound = 0;
-        foreach (var raw in System.IO.File.ReadAllLines(path))
+        foreach (var raw in File.ReadAllLines(path))
         {
             string full = raw.Trim();
             if (full.Length == 0) continue;
@@ -362,10 +362,10 @@ public class OffsetsDump : MonoBehaviour
             int tab = full.IndexOf('\t');
             string ns = tab < 0 ? "" : full.Substring(0, tab);
             string leaf = tab < 0 ? full : full.Substring(tab + 1);
-            string full2 = string.IsNullOrEmpty(ns) ? leaf : ns + "." + leaf;
+            string qualifiedName = string.IsNullOrEmpty(ns) ? leaf : ns + "." + leaf;
             // Names containing '+' are nested types, which this lookup by namespace and leaf name
             // does not reach. They are skipped without counting as not found.
-            if (leaf.Length == 0 || full2.IndexOf('+') >= 0) continue;  // skip nested/blank
+            if (leaf.Length == 0 || qualifiedName.IndexOf('+') >= 0) continue;  // skip nested/blank
             // search every image for the class (by namespace + leaf)
             IntPtr klass = IntPtr.Zero;
             foreach (var im in imgs)
@@ -376,7 +376,7 @@ public class OffsetsDump : MonoBehaviour
             // Images are searched in enumeration order, and the first match is used.
             if (klass == IntPtr.Zero) { notfound++; continue; }
 
-            string hdr = "[TorleVia] == " + full2 + " == instance_size=n/a";
+            string hdr = "[TorleVia] == " + qualifiedName + " == instance_size=n/a";
             Log.Out(hdr); dump.AppendLine(hdr);
             IntPtr fIter = IntPtr.Zero, field;
             int maxEnd = -1, shown = 0;
@@ -390,7 +390,7 @@ public class OffsetsDump : MonoBehaviour
                 int off = _monoFieldGetOffset(field);
                 if (off > maxEnd) maxEnd = off;
                 string fname = PtrString(_monoFieldGetName(field));
-                string line = string.Format("[TorleVia]   {0}:: {1} offset=0x{2:X}  (obj+0x{3:X})", full2, fname, off, headerSize + off);
+                string line = string.Format("[TorleVia]   {0}:: {1} offset=0x{2:X}  (obj+0x{3:X})", qualifiedName, fname, off, headerSize + off);
                 Log.Out(line); dump.AppendLine(line);
                 shown++;
             }
@@ -406,8 +406,8 @@ public class OffsetsDump : MonoBehaviour
         if (dumped == 0) return;
         try
         {
-            string dumpPath = System.IO.Path.Combine(Application.persistentDataPath, "offsets_dump.txt");
-            System.IO.File.WriteAllText(dumpPath, dump.ToString());
+            string dumpPath = Path.Combine(Application.persistentDataPath, "offsets_dump.txt");
+            File.WriteAllText(dumpPath, dump.ToString());
             Log.Out("[TorleVia] full dump mirrored to " + dumpPath);
         }
         catch (Exception e) { Log.Out("[TorleVia] ! could not write dump file: " + e); }
